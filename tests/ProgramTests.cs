@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
@@ -13,8 +15,26 @@ public class ProgramTests {
         return P.GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
     }
 
+    static object Field(string name) { return P.GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null); }
+
     static string Url {
         set { P.GetField("Url", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value); }
+    }
+
+    [Fact]
+    public void StartsTheEngineAndJoinsOnlyItsOwn() {
+        string root = AppDomain.CurrentDomain.BaseDirectory;
+        string home = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        object port = Call("FreePort");
+        Url = "http://127.0.0.1:" + port;
+        Assert.True((bool)Call("StartServer", root, home, port));
+        try {
+            Assert.True((bool)Call("WaitAlive", TimeSpan.FromSeconds(20)));
+            Assert.True((bool)Call("IsOurServer", "http://127.0.0.1:" + port, root));
+            Assert.False((bool)Call("IsOurServer", "http://127.0.0.1:" + port, Path.Combine(root, "other")));
+        } finally {
+            ((Process)Field("server")).Kill();
+        }
     }
 
     [Fact]
