@@ -140,6 +140,8 @@ internal static class Program {
     }
 
     static void RunWebView2Window(string home) {
+        // Throws here, where Main's catch sees it, when the WebView2 runtime is missing.
+        CoreWebView2Environment.GetAvailableBrowserVersionString();
         bool dark = SystemPrefersDark();
         var form = new Form {
             Text = "Sanitizer", Width = 1280, Height = 860,
