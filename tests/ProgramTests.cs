@@ -15,25 +15,22 @@ public class ProgramTests {
         return P.GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
     }
 
-    static object Field(string name) { return P.GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null); }
-
-    static string Url {
-        set { P.GetField("Url", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value); }
-    }
+    static FieldInfo Field(string name) { return P.GetField(name, BindingFlags.Static | BindingFlags.NonPublic); }
 
     [Fact]
     public void StartsTheEngineAndJoinsOnlyItsOwn() {
         string root = AppDomain.CurrentDomain.BaseDirectory;
         string home = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         object port = Call("FreePort");
-        Url = "http://127.0.0.1:" + port;
+        string url = "http://127.0.0.1:" + port;
+        Field("Url").SetValue(null, url);
         Assert.True((bool)Call("StartServer", root, home, port));
         try {
             Assert.True((bool)Call("WaitAlive", TimeSpan.FromSeconds(20)));
-            Assert.True((bool)Call("IsOurServer", "http://127.0.0.1:" + port, root));
-            Assert.False((bool)Call("IsOurServer", "http://127.0.0.1:" + port, Path.Combine(root, "other")));
+            Assert.True((bool)Call("IsOurServer", url, root));
+            Assert.False((bool)Call("IsOurServer", url, Path.Combine(root, "other")));
         } finally {
-            ((Process)Field("server")).Kill();
+            ((Process)Field("server").GetValue(null)).Kill();
         }
     }
 
@@ -69,7 +66,7 @@ public class ProgramTests {
 
     [Fact]
     public void WaitAliveFailsWhenNothingListens() {
-        Url = "http://127.0.0.1:" + Call("FreePort");
+        Field("Url").SetValue(null, "http://127.0.0.1:" + Call("FreePort"));
         Assert.False((bool)Call("WaitAlive", TimeSpan.FromSeconds(1)));
     }
 }
