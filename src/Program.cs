@@ -193,10 +193,13 @@ internal static class Program {
                 }
             };
             wv.CoreWebView2.NewWindowRequested += (s2, e2) => {
-                // Marking the request handled stops WebView2 from opening its own window; the link
-                // goes to the default browser instead.
+                // Marking the request handled stops WebView2 from opening its own window; a web
+                // link goes to the default browser instead, and any other scheme or path is dropped.
                 e2.Handled = true;
-                Process.Start(new ProcessStartInfo(e2.Uri) { UseShellExecute = true });
+                Uri link;
+                if (Uri.TryCreate(e2.Uri, UriKind.Absolute, out link)
+                    && (link.Scheme == Uri.UriSchemeHttp || link.Scheme == Uri.UriSchemeHttps))
+                    Process.Start(new ProcessStartInfo(link.AbsoluteUri) { UseShellExecute = true });
             };
             // Set last so the message and new-window handlers are attached before the page can
             // send anything.
