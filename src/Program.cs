@@ -74,8 +74,9 @@ internal static class Program {
     }
 
     static int FreePort() {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
+        // The fixed port 8765 while it is free, so the next launcher's probe finds this engine.
+        var l = new TcpListener(IPAddress.Loopback, 8765);
+        try { l.Start(); } catch (SocketException) { l = new TcpListener(IPAddress.Loopback, 0); l.Start(); }
         int p = ((IPEndPoint)l.LocalEndpoint).Port;
         // The port is released before the engine binds it, so another process could take it in
         // between; WaitAlive would then time out and show the error.
