@@ -60,7 +60,7 @@ internal static class Program {
 
     static bool IsOurServer(string url, string root) {
         try {
-            var req = (HttpWebRequest)WebRequest.Create(url + "/api/version");
+            var req = WebRequest.Create(url + "/api/version");
             req.Timeout = 900;
             using (var resp = req.GetResponse())
             using (var sr = new StreamReader(resp.GetResponseStream())) {
@@ -105,7 +105,7 @@ internal static class Program {
         DateTime end = DateTime.UtcNow + t;
         do {
             try {
-                var req = (HttpWebRequest)WebRequest.Create(Url + "/api/config");
+                var req = WebRequest.Create(Url + "/api/config");
                 req.Timeout = 900;
                 using (req.GetResponse()) { return true; }
             } catch { Thread.Sleep(350); }
