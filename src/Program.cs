@@ -85,9 +85,8 @@ internal static class Program {
     }
 
     static bool StartServer(string root, string home, int port) {
-        string py = Path.Combine(root, "python\\pythonw.exe");
         var psi = new ProcessStartInfo {
-            FileName = py,
+            FileName = Path.Combine(root, "python\\pythonw.exe"),
             Arguments = "\"" + Path.Combine(root, "app\\serve.py") + "\"",
             WorkingDirectory = Path.Combine(root, "app"),
             UseShellExecute = false, CreateNoWindow = true
