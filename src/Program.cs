@@ -75,12 +75,12 @@ internal static class Program {
 
     static int FreePort() {
         // The fixed port 8765 while it is free, so the next launcher's probe finds this engine.
-        var l = new TcpListener(IPAddress.Loopback, 8765);
-        try { l.Start(); } catch (SocketException) { l = new TcpListener(IPAddress.Loopback, 0); l.Start(); }
-        int p = ((IPEndPoint)l.LocalEndpoint).Port;
+        var listener = new TcpListener(IPAddress.Loopback, 8765);
+        try { listener.Start(); } catch (SocketException) { listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); }
+        int p = ((IPEndPoint)listener.LocalEndpoint).Port;
         // The port is released before the engine binds it, so another process could take it in
         // between; WaitAlive would then time out and show the error.
-        l.Stop();
+        listener.Stop();
         return p;
     }
 
@@ -150,11 +150,11 @@ internal static class Program {
                              : System.Drawing.Color.FromArgb(246, 248, 250),
         };
         form.HandleCreated += (s, e) => {
-            int dv = dark ? 1 : 0;
+            int useDark = dark ? 1 : 0;
             // Attribute 20 is tried first; when it returns nonzero, 19 is tried with the same
             // value.
-            if (DwmSetWindowAttribute(form.Handle, 20, ref dv, 4) != 0)
-                DwmSetWindowAttribute(form.Handle, 19, ref dv, 4);
+            if (DwmSetWindowAttribute(form.Handle, 20, ref useDark, 4) != 0)
+                DwmSetWindowAttribute(form.Handle, 19, ref useDark, 4);
         };
         string ico = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sanitizer.ico");
         if (File.Exists(ico)) form.Icon = new System.Drawing.Icon(ico);
