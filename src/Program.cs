@@ -153,8 +153,8 @@ internal static class Program {
             int useDark = dark ? 1 : 0;
             // Attribute 20 is tried first; when it returns nonzero, 19 is tried with the same
             // value.
-            if (DwmSetWindowAttribute(form.Handle, 20, ref useDark, 4) != 0)
-                DwmSetWindowAttribute(form.Handle, 19, ref useDark, 4);
+            if (DwmSetWindowAttribute(form.Handle, 20, ref useDark, sizeof(int)) != 0)
+                DwmSetWindowAttribute(form.Handle, 19, ref useDark, sizeof(int));
         };
         string ico = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sanitizer.ico");
         if (File.Exists(ico)) form.Icon = new System.Drawing.Icon(ico);
