@@ -11,7 +11,8 @@ using Microsoft.Web.WebView2.WinForms;
 
 internal static class Program {
     static Process server;
-    static string Url = "http://127.0.0.1:8765";
+    const int FixedPort = 8765;
+    static string Url = "http://127.0.0.1:" + FixedPort;
 
     [DllImport("dwmapi.dll")]
     static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int value, int size);
@@ -74,8 +75,8 @@ internal static class Program {
     }
 
     static int FreePort() {
-        // The fixed port 8765 while it is free, so the next launcher's probe finds this engine.
-        var listener = new TcpListener(IPAddress.Loopback, 8765);
+        // The fixed port while it is free, so the next launcher's probe finds this engine.
+        var listener = new TcpListener(IPAddress.Loopback, FixedPort);
         try { listener.Start(); } catch (SocketException) { listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); }
         int p = ((IPEndPoint)listener.LocalEndpoint).Port;
         // The port is released before the engine binds it, so another process could take it in
